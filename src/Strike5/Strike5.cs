@@ -1,0 +1,386 @@
+using System;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Windows;
+using System.Resources;
+using System.Security;
+using System.Security.Principal;
+using System.Security.Permissions;
+using System.Xml.Serialization;
+
+using Zalvazo;
+using Zalvazo.Configuration;
+using Zalvazo.Devices.BulkDevice;
+using Zalvazo.Drawing;
+using Zalvazo.Helpers;
+
+namespace Strike5
+{
+    internal class InputButtonInfo
+    {
+        public uint Button
+        {
+            get
+            {
+                return m_button;
+            }
+        }
+        public bool Pressed
+        {
+            get
+            {
+                return m_pressed;
+            }
+        }
+
+        public InputButtonInfo(uint button, bool pressed)
+        {
+            m_button = button;
+            m_pressed = pressed;
+        }
+
+        private uint m_button;
+        private bool m_pressed;
+    }
+
+    public sealed class AudioManager
+    {
+        #region Fields
+
+        private const int VOLUME_MAX = 100;
+        private const int VOLUME_MIN = 0;
+
+        private Boolean s_audioDeviceConnected;
+
+        #endregion
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="AudioManager"/> class.
+        /// Prevents a default instance of the <see cref="AudioManager"/> class from being created.
+        /// </summary>
+        private AudioManager()
+        {
+        }
+
+        /// <summary>
+        /// Delegate that notifies when volume changes.
+        /// </summary>
+        /// <param name="vol">The vol.</param>
+        /// <param name="mute">if set to <c>true</c> [mute].</param>
+        public delegate void VolumeChangeNotification(int vol, bool mute);
+
+        /// <summary>
+        /// Event that notifies when master volume changes.
+        /// </summary>
+        public event VolumeChangeNotification OnMasterVolumeChanged;
+
+        /// <summary>
+        /// Event that notifies when microphone volume changes.
+        /// </summary>
+        public event VolumeChangeNotification OnMicrophoneVolumeChanged;
+
+        /// <summary>
+        /// Gets the instance.
+        /// </summary>
+        /// <value>The instance.</value>
+        public static AudioManager Instance
+        {
+            get
+            {
+                if (instance == null)
+                {
+                    lock (syncRoot)
+                    {
+                        if (instance == null)
+                        {
+                            instance = new AudioManager();
+                        }
+                    }
+                }
+
+                return instance;
+            }
+        }
+
+        /// <summary>
+        /// Gets or sets the master volume.
+        /// </summary>
+        /// <value>The master volume.</value>
+        public int MasterVolume
+        {
+            get
+            {
+                // If audio not working just return 0
+                int result = 0;
+                if (AudioDeviceConnected)
+                {
+                    try
+                    {
+                        result = MCAudio.Audio.Instance.MasterVolume;
+                    }
+                    catch (Exception)
+                    {
+                        AudioDeviceConnected = false;
+                    }
+                }
+                return result;
+            }
+
+            set
+            {
+                // If audio not working don't set it.
+                if (AudioDeviceConnected)
+                {
+                    try
+                    {
+                        value = VolumeBounds(value);
+                        MCAudio.Audio.Instance.MasterVolume = value;
+                        if (OnMasterVolumeChanged != null)
+                        {
+                            OnMasterVolumeChanged(value, Mute);
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        AudioDeviceConnected = false;
+                    }                 
+                }
+                else
+                {
+                    if (OnMasterVolumeChanged != null)
+                    {
+                        OnMasterVolumeChanged(0, Mute);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Gets or sets the mic volume.
+        /// </summary>
+        /// <value>The mic volume.</value>
+        public int MicVolume
+        {
+            get
+            {
+                // If audio not working just return 0
+                int result = 0;
+                if (AudioDeviceConnected)
+                {
+                    try
+                    {
+                        result = MCAudio.Audio.Instance.MicrophoneVolume;
+                    }
+                    catch (Exception)
+                    {
+                        AudioDeviceConnected = false;
+                    }
+                }
+                return result;
+            }
+
+            set
+            {
+                // If audio not working don't set it.
+                if (AudioDeviceConnected)
+                {
+                    try
+                    {
+                        value = VolumeBounds(value);
+                        MCAudio.Audio.Instance.MicrophoneVolume = value;
+                        if (OnMicrophoneVolumeChanged != null)
+                        {
+                            OnMicrophoneVolumeChanged(value, MicrophoneMute);
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        AudioDeviceConnected = false;
+                    }
+                }
+                else
+                {
+                    if (OnMicrophoneVolumeChanged != null)
+                    {
+                        OnMicrophoneVolumeChanged(0, MicrophoneMute);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether [mute].
+        /// </summary>
+        /// <value><c>true</c> if [mute]; otherwise, <c>false</c>.</value>
+        public bool Mute
+        {
+            get
+            {
+                // If audio not working just return false
+                bool result = false;
+                if (AudioDeviceConnected)
+                {
+                    try
+                    {
+                        result = MCAudio.Audio.Instance.Mute;
+                    }
+                    catch (Exception)
+                    {
+                        AudioDeviceConnected = false;
+                    }
+                }
+                return result;
+            }
+
+            set
+            {
+                // If audio not working don't set it.
+                if (AudioDeviceConnected)
+                {
+                    try
+                    {
+                        MCAudio.Audio.Instance.Mute = value;
+                    }
+                    catch (Exception)
+                    {
+                        AudioDeviceConnected = false;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether [microphone mute].
+        /// </summary>
+        /// <value><c>true</c> if [microphone mute]; otherwise, <c>false</c>.</value>
+        public bool MicrophoneMute
+        {
+            get
+            {
+                // If audio not working just return false
+                bool result = false;
+                if (AudioDeviceConnected)
+                {
+                    try
+                    {
+                        result = MCAudio.Audio.Instance.MicrophoneMute;
+                    }
+                    catch (Exception)
+                    {
+                        AudioDeviceConnected = false;
+                    }
+                }
+                return result;
+            }
+
+            set
+            {
+                // If audio not working don't set it.
+                if (AudioDeviceConnected)
+                {
+                    try
+                    {
+                        MCAudio.Audio.Instance.MicrophoneMute = value;
+                    }
+                    catch (Exception)
+                    {
+                        AudioDeviceConnected = false;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether [audio device connected].
+        /// </summary>
+        /// <value><c>true</c> if [audio device connected]; otherwise, <c>false</c>.</value>
+        private Boolean AudioDeviceConnected
+        {
+            get
+            {
+                if (!s_audioDeviceConnected)
+                {
+                    ConnectToWindowsAudioSystem();
+                }
+
+                return s_audioDeviceConnected;
+            }
+
+            set
+            {
+                s_audioDeviceConnected = value;
+            }
+        }
+
+        /// <summary>
+        /// Makes sure the volume is within 0 .. 100
+        /// </summary>
+        /// <param name="volume">The volume.</param>
+        /// <returns></returns>
+        public int VolumeBounds(int volume)
+        {
+            if (volume > VOLUME_MAX)
+            {
+                volume = VOLUME_MAX;
+            }
+
+            if (volume < VOLUME_MIN)
+            {
+                volume = VOLUME_MIN;
+            }
+
+
+            return volume;
+        }
+
+
+        /// <summary>
+        /// Connects to the windows audio system.
+        /// </summary>
+        private void ConnectToWindowsAudioSystem()
+        {
+            try
+            {
+                MCAudio.Audio.Instance.OnMasterVolumeChanged += Event_OnMasterVolumeChanged;
+                MCAudio.Audio.Instance.OnMasterVolumeChanged += Event_OnMasterVolumeChanged;
+                MCAudio.Audio.Instance.OnMicrophoneVolumeChanged += Event_OnMicrophoneVolumeChanged;
+                AudioDeviceConnected = true;
+            }
+            catch (Exception)
+            {
+                AudioDeviceConnected = false;
+            }
+        }
+
+
+        private static volatile AudioManager instance;
+
+        private static object syncRoot = new Object();
+
+        /// <summary>
+        /// Event_s the on microphone volume changed.
+        /// </summary>
+        /// <param name="vol">The vol.</param>
+        /// <param name="mute">if set to <c>true</c> [mute].</param>
+        private void Event_OnMicrophoneVolumeChanged(int vol, bool mute)
+        {
+            if (OnMicrophoneVolumeChanged != null)
+            {
+                OnMicrophoneVolumeChanged(vol, mute);
+            }
+        }
+
+        /// <summary>
+        /// Event_s the on master volume changed.
+        /// </summary>
+        /// <param name="vol">The vol.</param>
+        /// <param name="mute">if set to <c>true</c> [mute].</param>
+        private void Event_OnMasterVolumeChanged(int vol, bool mute)
+        {
+            if (OnMasterVolumeChanged != null)
+            {
+                OnMasterVolumeChanged(vol, mute);
+            }
+        }
+    }
+}
