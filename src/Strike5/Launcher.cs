@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Zalvazo;
-using Zalvazo.Configuration;
 using Zalvazo.Helpers;
 
 namespace Strike5

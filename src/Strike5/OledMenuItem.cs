@@ -6,13 +6,24 @@ using System.Drawing.Imaging;
 using System.Drawing.Text;
 using System.Runtime.CompilerServices;
 
-using Zalvazo.Drawing;
 using Zalvazo.Helpers;
 
 using Zalvazo.Internet;
 
 namespace Strike5
 {
+    /// <summary>
+    /// The buttons beside the OLED screen, each by the number that the keyboard reports for it
+    /// </summary>
+    enum OledAppButtons : uint
+    {
+        Left = 1,
+        Right = 2,
+        Up = 3,
+        Down = 4,
+        Select = 5
+    }
+
     abstract class OledMenuItem
     {
         protected const int ICON_Y_POSITION_OFFSET = 0;
@@ -125,7 +136,7 @@ namespace Strike5
         /// This blank page should be used in finding the visual location of shapes
         /// Does not provide padding, draw items in their absolute positions
         /// </summary>
-        /// <returns>A new 96x96 bitmap of the format Format16bppRgb565</returns>
+        /// <returns>A new 96x96 bitmap of the format Format32bppRgb</returns>
         public static Bitmap NewBlankPage()
         {
             Bitmap blankPage = null;
@@ -134,7 +145,7 @@ namespace Strike5
             blankPage = new Bitmap(
                 BITMAP_SIZE_WIDTH,
                 BITMAP_SIZE_HEIGHT,
-                PixelFormat.Format16bppRgb565);
+                PixelFormat.Format32bppRgb);
 
             return blankPage;
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows;
@@ -6,16 +7,178 @@ using System.Resources;
 using System.Security;
 using System.Security.Principal;
 using System.Security.Permissions;
+using System.Threading;
 using System.Xml.Serialization;
 
 using Zalvazo;
-using Zalvazo.Configuration;
 using Zalvazo.Devices.BulkDevice;
-using Zalvazo.Drawing;
 using Zalvazo.Helpers;
 
 namespace Strike5
 {
+    /// <summary>
+    /// The two halves of one keyboard, paired by their serial number.
+    /// </summary>
+    internal sealed class StrikeDevice
+    {
+        public OledBulkEndpointDevice Oled { get; set; }
+
+        public Zalvazo.Devices.TorontoDevice Hid { get; set; }
+
+        /// <summary>
+        /// Gets whether both halves are there.
+        /// </summary>
+        public bool IsComplete
+        {
+            get
+            {
+                return Oled != null && Hid != null;
+            }
+        }
+    }
+
+    /// <summary>
+    /// One keyboard: shows its items on the OLED screen and hands its button presses to the active one.
+    /// </summary>
+    internal sealed class Strike5
+    {
+        #region Fields
+
+        /// <summary>
+        /// The keyboard's USB vendor id.
+        /// </summary>
+        public const ushort Vid = 0x0738;
+
+        /// <summary>
+        /// The keyboard's USB product id.
+        /// </summary>
+        public const ushort Pid = 0x5005;
+
+        private readonly StrikeDevice m_device;
+        private readonly OledMenuItem[] m_items;
+        private readonly Queue<InputButtonInfo> m_buttonQueue = new Queue<InputButtonInfo>();
+        private readonly AutoResetEvent m_buttonSignal = new AutoResetEvent(false);
+        private Thread m_buttonThread;
+        private volatile bool m_started;
+        private int m_activeItem;
+
+        #endregion
+
+        public Strike5(StrikeDevice device)
+        {
+            m_device = device;
+            m_items = new OledMenuItem[]
+            {
+                new TimeItem(Event_ScreenUpdate, Event_SegmentColourChange),
+                new VolumeItem(Event_ScreenUpdate, Event_SegmentColourChange)
+            };
+        }
+
+        /// <summary>
+        /// Shows the active item and starts taking the keyboard's button reports.
+        /// </summary>
+        public void Start()
+        {
+            if (m_started)
+            {
+                return;
+            }
+
+            m_started = true;
+            m_buttonThread = new Thread(ButtonThread);
+            m_buttonThread.IsBackground = true;
+            m_buttonThread.Start();
+
+            m_device.Hid.OnButtonReport += Event_OnButtonReport;
+            m_device.Hid.StartListen();
+            m_items[m_activeItem].IsActive = true;
+        }
+
+        /// <summary>
+        /// Stops taking button reports and the active item.
+        /// </summary>
+        public void Stop()
+        {
+            if (!m_started)
+            {
+                return;
+            }
+
+            m_device.Hid.StopListen();
+            m_device.Hid.OnButtonReport -= Event_OnButtonReport;
+            m_started = false;
+            m_buttonSignal.Set();
+            m_buttonThread.Join();
+            m_items[m_activeItem].IsActive = false;
+        }
+
+        /// <summary>
+        /// Gets whether the link name is that of either half of this keyboard.
+        /// </summary>
+        public bool IsMe(string linkName)
+        {
+            return string.Equals(linkName, m_device.Oled.LinkName, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(linkName, m_device.Hid.LinkName, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// Hands each queued button report to the active item; Left and Right change the active item.
+        /// </summary>
+        private void ButtonThread()
+        {
+            while (m_started)
+            {
+                m_buttonSignal.WaitOne();
+
+                InputButtonInfo buttonInfo;
+                while (m_started && (buttonInfo = NextButton()) != null)
+                {
+                    OledAppButtons button = (OledAppButtons)buttonInfo.Button;
+                    if (button == OledAppButtons.Left || button == OledAppButtons.Right)
+                    {
+                        if (buttonInfo.Pressed)
+                        {
+                            m_items[m_activeItem].IsActive = false;
+                            m_activeItem = (m_activeItem + (button == OledAppButtons.Right ? 1 : m_items.Length - 1)) % m_items.Length;
+                            m_items[m_activeItem].IsActive = true;
+                        }
+                    }
+                    else
+                    {
+                        m_items[m_activeItem].ButtonPressed(button, buttonInfo.Pressed);
+                    }
+                }
+            }
+        }
+
+        private InputButtonInfo NextButton()
+        {
+            lock (m_buttonQueue)
+            {
+                return m_buttonQueue.Count > 0 ? m_buttonQueue.Dequeue() : null;
+            }
+        }
+
+        private void Event_OnButtonReport(uint button, bool pressed)
+        {
+            lock (m_buttonQueue)
+            {
+                m_buttonQueue.Enqueue(new InputButtonInfo(button, pressed));
+            }
+            m_buttonSignal.Set();
+        }
+
+        private void Event_ScreenUpdate(System.Drawing.Bitmap image)
+        {
+            m_device.Oled.SendImage(image);
+        }
+
+        private void Event_SegmentColourChange(OledMenuItem sender)
+        {
+            m_device.Hid.SetSegmentColour(sender.SegmentColour);
+        }
+    }
+
     internal class InputButtonInfo
     {
         public uint Button
