@@ -425,6 +425,7 @@ namespace Zalvazo
                         if (string.Compare(toConvert, converted) != 0)
                         {
                             input = input.Replace(sepStr + toConvert + sepStr, converted);
+                            count = start - 1 + converted.Length;
                         }
                     }
                 }

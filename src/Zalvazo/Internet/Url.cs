@@ -183,13 +183,13 @@ namespace Zalvazo.Internet {
             if (String.IsNullOrEmpty(iconLink)) {
                 try {
                     Uri uri = new Uri(url);
-                    iconLink = uri.Scheme + "://" + uri.Host + "/favicon.ico";
+                    iconLink = uri.Scheme + "://" + uri.Authority + "/favicon.ico";
                 } catch { }
             } else {
                 try {
                     Uri uri = new Uri(url);
                     if (Uri.IsWellFormedUriString(iconLink, UriKind.Relative)) {
-                        iconLink = uri.Scheme + "://" + uri.Host + "/" + iconLink;
+                        iconLink = uri.Scheme + "://" + uri.Authority + "/" + iconLink;
                     }
                 } catch { }
             }
