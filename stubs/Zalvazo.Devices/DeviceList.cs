@@ -1,5 +1,7 @@
 // Stand-in for the maker's device library (Zalvazo.Devices): lists and watches the device files of one
-// interface in the folder that ZALVAZO_DEVICES names (default: "devices" in the working directory).
+// interface in the folder that ZALVAZO_DEVICES names (default: "devices" in the working directory). A file
+// is a plugged device once it holds its serial number; all lists raise their events one at a time, as
+// Windows hands on its device changes.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,7 +16,7 @@ namespace Zalvazo.Devices
 
         private readonly string m_folder;
         private readonly string m_guidEnding;
-        private readonly object m_lock = new object();
+        private static readonly object s_lock = new object();
         private HashSet<string> m_known = new HashSet<string>();
         private Timer m_listenTimer;
 
@@ -52,11 +54,20 @@ namespace Zalvazo.Devices
 
         private void Update()
         {
-            lock (m_lock)
+            lock (s_lock)
             {
-                HashSet<string> present = new HashSet<string>(Directory.Exists(m_folder)
-                    ? Directory.GetFiles(m_folder).Where(file => file.EndsWith(m_guidEnding, StringComparison.OrdinalIgnoreCase))
-                    : Enumerable.Empty<string>());
+                HashSet<string> present;
+                try
+                {
+                    present = new HashSet<string>(Directory.Exists(m_folder)
+                        ? Directory.GetFiles(m_folder).Where(file => file.EndsWith(m_guidEnding, StringComparison.OrdinalIgnoreCase) && new FileInfo(file).Length > 0)
+                        : Enumerable.Empty<string>());
+                }
+                catch (IOException)
+                {
+                    // A file went while the folder was read: the next look sees it gone.
+                    return;
+                }
 
                 foreach (string linkName in m_known.Where(file => !present.Contains(file)))
                 {
