@@ -33,6 +33,7 @@ namespace Strike5.Tests
             {
                 m_launcher.Stop();
             }
+            Directory.Delete(m_folder, true);
         }
 
         [Fact]

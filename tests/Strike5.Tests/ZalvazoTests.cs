@@ -42,6 +42,7 @@ namespace Strike5.Tests
         public void Dispose()
         {
             m_listener.Close();
+            Directory.Delete(m_folder, true);
         }
 
         [Fact]
