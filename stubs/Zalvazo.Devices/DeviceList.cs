@@ -71,11 +71,17 @@ namespace Zalvazo.Devices
 
                 foreach (string linkName in m_known.Where(file => !present.Contains(file)))
                 {
-                    OnDeviceRemoved?.Invoke(this, new DeviceChangeEventArgs(new Device(linkName)));
+                    if (OnDeviceRemoved != null)
+                    {
+                        OnDeviceRemoved(this, new DeviceChangeEventArgs(new Device(linkName)));
+                    }
                 }
                 foreach (string linkName in present.Where(file => !m_known.Contains(file)))
                 {
-                    OnDeviceAdded?.Invoke(this, new DeviceChangeEventArgs(new Device(linkName)));
+                    if (OnDeviceAdded != null)
+                    {
+                        OnDeviceAdded(this, new DeviceChangeEventArgs(new Device(linkName)));
+                    }
                 }
                 m_known = present;
             }
