@@ -50,9 +50,9 @@ namespace Strike5
                 {
                     strikeDevice.Start();
                 }
-            }
 
-			m_started = true;
+                m_started = true;
+            }
 		}
 		public void Stop()
 		{
@@ -67,14 +67,18 @@ namespace Strike5
                 {
                     strikeDevice.Stop();
                 }
-            }
 
-			m_started = false;
+                m_started = false;
+            }
 		}
 
 		private void Event_OnHidDeviceAdded(object sender, Zalvazo.Devices.DeviceChangeEventArgs e)
 		{
-			HidDeviceAdded(e.Device);
+            // One half at a time, so that the two halves of a keyboard find each other.
+            lock (m_strikeDeviceListLock)
+            {
+                HidDeviceAdded(e.Device);
+            }
 		}
 		private void HidDeviceAdded(Zalvazo.Devices.Device device)
 		{
@@ -111,7 +115,11 @@ namespace Strike5
 
 		private void Event_OnOledDeviceAdded(object sender, Zalvazo.Devices.DeviceChangeEventArgs e)
 		{
-			OledDeviceAdded(e.Device);
+            // One half at a time, so that the two halves of a keyboard find each other.
+            lock (m_strikeDeviceListLock)
+            {
+                OledDeviceAdded(e.Device);
+            }
 		}
 		private void OledDeviceAdded(Zalvazo.Devices.Device device)
 		{
@@ -188,13 +196,14 @@ namespace Strike5
 				if (strikeDevice.IsComplete)
 				{
 					Strike5 newStrike = new Strike5(strikeDevice);
-					if (m_started)
-					{
-						newStrike.Start();
-					}
 
                     lock (m_strikeListLock)
                     {
+                        if (m_started)
+                        {
+                            newStrike.Start();
+                        }
+
                         m_strikeList.Add(newStrike);
                     }
 					

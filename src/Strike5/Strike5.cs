@@ -504,8 +504,9 @@ namespace Strike5
         {
             try
             {
+                MCAudio.Audio.Instance.OnMasterVolumeChanged -= Event_OnMasterVolumeChanged;
                 MCAudio.Audio.Instance.OnMasterVolumeChanged += Event_OnMasterVolumeChanged;
-                MCAudio.Audio.Instance.OnMasterVolumeChanged += Event_OnMasterVolumeChanged;
+                MCAudio.Audio.Instance.OnMicrophoneVolumeChanged -= Event_OnMicrophoneVolumeChanged;
                 MCAudio.Audio.Instance.OnMicrophoneVolumeChanged += Event_OnMicrophoneVolumeChanged;
                 AudioDeviceConnected = true;
             }

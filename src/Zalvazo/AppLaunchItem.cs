@@ -107,7 +107,7 @@ namespace Zalvazo
                     return string.Empty;
                 }
 
-                return Path.GetFileNameWithoutExtension(Programming);
+                return Path.GetFileNameWithoutExtension(Programming.Split(new string[] { ARGS_SEPERATOR }, StringSplitOptions.None)[0]);
             }
         }
 
@@ -215,23 +215,25 @@ namespace Zalvazo
             //trim end of quotes
             file = file.Trim(new char[] { '\"' });
 
-            //cut the argument seperator
+            //cut the argument seperator, the arguments stay in the programming for Launch
+            string arguments = string.Empty;
             if (file.Contains(ARGS_SEPERATOR))
             {
+                arguments = file.Substring(file.IndexOf(ARGS_SEPERATOR));
                 file = file.Substring(0, file.IndexOf(ARGS_SEPERATOR));
             }
 
             if (File.Exists(file))
             {
                 ProgramType = PROGRAM_TYPE.FILE;
-                Programming = file;
+                Programming = file + arguments;
 
                 SetImage(image);
                 if (image == null)
                 {
                     // Go and fetch it.
                     WaitingForUpdate = true;
-                    (new Thread(Thread_GetFileBitmap)).Start(Programming);
+                    (new Thread(Thread_GetFileBitmap)).Start(file);
                 }
                 success = true;
             }

@@ -43,7 +43,7 @@ namespace Zalvazo
                     break;
 
                 case Size.Pixels_48:
-                    Win32.SHGetFileInfo(fileName, 0, ref shfileInfo, (uint)Marshal.SizeOf(shfileInfo), Win32.SHGFI_ICON);
+                    Win32.SHGetFileInfo(fileName, 0, ref shfileInfo, (uint)Marshal.SizeOf(shfileInfo), Win32.SHGFI_SYSICONINDEX);
                     if (Win32.SHGetImageList(Win32.SHIL_EXTRALARGE, ref Win32.ImageListGuid, out spiml) != Win32.S_OK)
                     {
                         return icon;
@@ -57,7 +57,7 @@ namespace Zalvazo
                     break;
 
                 case Size.Pixels_256:
-                    Win32.SHGetFileInfo(fileName, 0, ref shfileInfo, (uint)Marshal.SizeOf(shfileInfo), Win32.SHGFI_ICON);
+                    Win32.SHGetFileInfo(fileName, 0, ref shfileInfo, (uint)Marshal.SizeOf(shfileInfo), Win32.SHGFI_SYSICONINDEX);
                     if (Win32.SHGetImageList(Win32.SHIL_JUMBO, ref Win32.ImageListGuid, out spiml) != Win32.S_OK)
                     {
                         return icon;
@@ -110,16 +110,18 @@ namespace Zalvazo
                     SysImage thumbnailImage = originalImage.GetThumbnailImage(thumbnailWidth, thumbnailHeight, null, IntPtr.Zero);
 
                     theIcon = new Bitmap(thumbnailImage);
+                    thumbnailImage.Dispose();
+                    originalImage.Dispose();
                 } catch (Exception) {
                 }
             }
 
             if (fileIcon != null && theIcon == null) {
                 theIcon = fileIcon.ToBitmap();
+            }
 
-                if (fileIcon != null) {
-                    Win32.DestroyIcon(fileIcon.Handle);
-                }
+            if (fileIcon != null) {
+                Win32.DestroyIcon(fileIcon.Handle);
             }
 
             return theIcon;
@@ -176,6 +178,7 @@ namespace Zalvazo
             public const uint SHGFI_ICONLOCATION = 0x000001000;
             public const uint SHGFI_LARGEICON = 0x000000000;
             public const uint SHGFI_SMALLICON = 0x000000001;
+            public const uint SHGFI_SYSICONINDEX = 0x000004000;
             public const uint SHIL_EXTRALARGE = 0x2;
             public const uint SHIL_JUMBO = 0x4;
             public const int ILD_TRANSPARENT = 1;

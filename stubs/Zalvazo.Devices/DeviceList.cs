@@ -1,7 +1,7 @@
 // Stand-in for the maker's device library (Zalvazo.Devices): lists and watches the device files of one
 // interface in the folder that ZALVAZO_DEVICES names (default: "devices" in the working directory). A file
-// is a plugged device once it holds its serial number; all lists raise their events one at a time, as
-// Windows hands on its device changes.
+// is a plugged device once it holds its serial number; each list raises its events one at a time, on its
+// own listener thread.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -16,7 +16,7 @@ namespace Zalvazo.Devices
 
         private readonly string m_folder;
         private readonly string m_guidEnding;
-        private static readonly object s_lock = new object();
+        private readonly object m_lock = new object();
         private HashSet<string> m_known = new HashSet<string>();
         private Timer m_listenTimer;
 
@@ -54,7 +54,7 @@ namespace Zalvazo.Devices
 
         private void Update()
         {
-            lock (s_lock)
+            lock (m_lock)
             {
                 HashSet<string> present;
                 try

@@ -50,12 +50,12 @@ namespace Strike5.Tests
         {
             Url page = new Url(m_address + "icon.html");
             Assert.True(page.IsValid);
-            Assert.Equal("strike test page", page.PageTitle);
-            Assert.Equal(m_address + "icon.png", page.FavIconLink);
+            Assert.Equal("Strike Test Page", page.PageTitle);
+            Assert.Equal(m_address + "Icons/Strike.png", page.FavIconLink);
 
             // No link in the head, and no /favicon.ico to fall back on.
             Url plain = new Url(m_address + "plain.html");
-            Assert.Equal("plain page", plain.PageTitle);
+            Assert.Equal("Plain Page", plain.PageTitle);
             Assert.Null(plain.FavIconLink);
         }
 
@@ -87,10 +87,11 @@ namespace Strike5.Tests
 
             Assert.True(item.SetLaunchString(script + "☺--verbose", new Bitmap(48, 48)));
             Assert.Equal(AppLaunchItem.PROGRAM_TYPE.FILE, item.ProgramType);
-            Assert.Equal(script, item.Programming);
+            Assert.Equal(script + "☺--verbose", item.Programming);
             Assert.Equal("tool", item.Name);
             item.Launch();
             Assert.True(WaitForFile(Path.Combine(m_folder, "launched")));
+            Assert.Equal("--verbose", File.ReadAllText(Path.Combine(m_folder, "launched")).Trim());
 
             Assert.True(item.SetLaunchString(m_folder, new Bitmap(48, 48)));
             Assert.Equal(AppLaunchItem.PROGRAM_TYPE.DIRECTORY, item.ProgramType);
@@ -138,12 +139,13 @@ namespace Strike5.Tests
         }
 
         /// <summary>
-        /// An executable tool.sh in the temp folder that makes the named file there when it runs.
+        /// An executable tool.sh in the temp folder that writes its arguments to the named file there when it runs.
         /// </summary>
         private string MakeScript(string marker)
         {
             string script = Path.Combine(m_folder, "tool.sh");
-            File.WriteAllText(script, "#!/bin/sh\ntouch '" + Path.Combine(m_folder, marker) + "'\n");
+            string markerFile = Path.Combine(m_folder, marker);
+            File.WriteAllText(script, "#!/bin/sh\necho \"$@\" > '" + markerFile + ".tmp' && mv '" + markerFile + ".tmp' '" + markerFile + "'\n");
             Process.Start("chmod", "+x " + script).WaitForExit();
             return script;
         }
@@ -178,13 +180,13 @@ namespace Strike5.Tests
                 byte[] body = null;
                 if (path == "icon.html")
                 {
-                    body = Encoding.UTF8.GetBytes("<html>\n<head>\n<title>Strike Test Page</title>\n<link rel=\"icon\" href=\"icon.png\"/>\n</head>\n<body>hello</body>\n</html>\n");
+                    body = Encoding.UTF8.GetBytes("<html>\n<head>\n<meta charset=\"utf-8\">\n<title>Strike Test Page</title>\n<link rel=\"icon\" href=\"Icons/Strike.png\">\n</head><body>hello</body>\n</html>\n");
                 }
                 else if (path == "plain.html")
                 {
                     body = Encoding.UTF8.GetBytes("<html>\n<head>\n<title>Plain Page</title>\n</head>\n</html>\n");
                 }
-                else if (path == "icon.png")
+                else if (path == "Icons/Strike.png")
                 {
                     body = new byte[] { 0x89, 0x50, 0x4e, 0x47 };
                 }

@@ -20,10 +20,13 @@ namespace Zalvazo.Internet {
         /// </summary>
         /// <param name="request">UrlInfoRequest to queue up</param>
         public void AddToWorkerQueue(UrlInfoRequest request) {
+            bool threadRunning;
             lock (m_queue.SyncRoot) {
                 m_queue.Enqueue(request);
+                threadRunning = m_threadRunning;
+                m_threadRunning = true;
             }
-            if (!m_threadRunning) {
+            if (!threadRunning) {
                 // Start thread
                 StartWorkerThread();
             } else {
@@ -72,10 +75,15 @@ namespace Zalvazo.Internet {
         /// </summary>
         private void WorkerThread() {
             m_threadRunning = true;
-            while (m_queue.Count > 0) {
+            while (true) {
                 // Prepare the info request
                 UrlInfoRequest req;
                 lock (m_queue.SyncRoot) {
+                    if (m_queue.Count == 0) {
+                        // Stop here, where a new request sees it and starts another thread
+                        m_threadRunning = false;
+                        break;
+                    }
                     req = (UrlInfoRequest)m_queue.Dequeue();
                 }
                 Url url = new Url(req.Url);
@@ -84,8 +92,6 @@ namespace Zalvazo.Internet {
                 // Call back with the info
                 ThreadSafe_SendInfoOn(req);
             }
-
-            m_threadRunning = false;
         }
 
         /// <summary>

@@ -4,6 +4,7 @@ using System.Threading;
 using System.IO;
 using System.Diagnostics;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml;
 using System.Windows;
 
@@ -132,18 +133,21 @@ namespace Zalvazo.Internet {
 
                 while (!(sr.EndOfStream)) {
                     urlRead = sr.ReadLine();
-                    urlRead = urlRead.ToLower();
 
-                    if (urlRead.Contains("<head")) {
+                    if (urlRead.IndexOf("<head", StringComparison.OrdinalIgnoreCase) >= 0) {
                         hasHead = true;
-                        urlRead = urlRead.Substring(urlRead.IndexOf("<head"));
+                        urlRead = urlRead.Substring(urlRead.IndexOf("<head", StringComparison.OrdinalIgnoreCase));
+                    }
+
+                    if (urlRead.IndexOf("</head>", StringComparison.OrdinalIgnoreCase) >= 0) { // leave out what follows the head
+                        urlRead = urlRead.Substring(0, urlRead.IndexOf("</head>", StringComparison.OrdinalIgnoreCase) + "</head>".Length);
                     }
 
                     if (hasHead) {
                         strBuild.Append(urlRead);
                     }
 
-                    if (urlRead.Contains("</head>")) {
+                    if (urlRead.IndexOf("</head>", StringComparison.OrdinalIgnoreCase) >= 0) {
                         break;
                     }
                 }
@@ -154,7 +158,8 @@ namespace Zalvazo.Internet {
                 headerText = strBuild.ToString();
                 header = new XmlDocument();
                 header.XmlResolver = null;
-                header.LoadXml(headerText);
+                // Read in lower case, with the head's link, meta and base tags closed as XML needs them.
+                header.LoadXml(Regex.Replace(headerText.ToLower(), @"<(link|meta|base)\b([^>]*?)/?>", "<$1$2/>"));
 
                 //
                 // Get all <link> tags in the head
@@ -176,6 +181,12 @@ namespace Zalvazo.Internet {
                     if (!String.IsNullOrEmpty(iconLink)) { // end the search for a favicon
                         break;
                     }
+                }
+
+                // Give the link back the case it has in the page.
+                int iconLinkIndex = headerText.ToLower().IndexOf(iconLink);
+                if (!String.IsNullOrEmpty(iconLink) && iconLinkIndex >= 0) {
+                    iconLink = headerText.Substring(iconLinkIndex, iconLink.Length);
                 }
             } catch { }
 
@@ -204,8 +215,8 @@ namespace Zalvazo.Internet {
             } catch { }
 
             // Attempt to set the website title
-            int titleStart = headerText.IndexOf("<title>") + 7;
-            int titleEnd = headerText.IndexOf("</title>");
+            int titleStart = headerText.IndexOf("<title>", StringComparison.OrdinalIgnoreCase) + 7;
+            int titleEnd = headerText.IndexOf("</title>", StringComparison.OrdinalIgnoreCase);
             if (!(String.IsNullOrEmpty(headerText) || (headerText.Length <= titleEnd) || (headerText.Length <= titleStart))) {
                 if (titleEnd - titleStart > 0) {
                     m_pageTitle = headerText.Substring(titleStart, titleEnd - titleStart);
