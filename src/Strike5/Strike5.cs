@@ -213,7 +213,7 @@ namespace Strike5
         private const int VOLUME_MAX = 100;
         private const int VOLUME_MIN = 0;
 
-        private Boolean s_audioDeviceConnected;
+        private Boolean m_audioDeviceConnected;
 
         #endregion
 
@@ -461,17 +461,17 @@ namespace Strike5
         {
             get
             {
-                if (!s_audioDeviceConnected)
+                if (!m_audioDeviceConnected)
                 {
                     ConnectToWindowsAudioSystem();
                 }
 
-                return s_audioDeviceConnected;
+                return m_audioDeviceConnected;
             }
 
             set
             {
-                s_audioDeviceConnected = value;
+                m_audioDeviceConnected = value;
             }
         }
 
