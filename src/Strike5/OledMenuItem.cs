@@ -139,15 +139,11 @@ namespace Strike5
         /// <returns>A new 96x96 bitmap of the format Format32bppRgb</returns>
         public static Bitmap NewBlankPage()
         {
-            Bitmap blankPage = null;
-
             // Create a new, empty bitmap to draw on.
-            blankPage = new Bitmap(
+            return new Bitmap(
                 BITMAP_SIZE_WIDTH,
                 BITMAP_SIZE_HEIGHT,
                 PixelFormat.Format32bppRgb);
-
-            return blankPage;
         }
 
         /// <summary>
@@ -254,7 +250,7 @@ namespace Strike5
             string sepaNumber = ":";
 
             string rightNumberOne = (rightNumber / 10).ToString("0");
-            string rightNumberTwo = ((rightNumber) % 10).ToString("0");
+            string rightNumberTwo = (rightNumber % 10).ToString("0");
 
             SetDrawPositions(drawPage, renderFont, xPosition, yPosition);
 

@@ -401,7 +401,6 @@ namespace Zalvazo
         }
         private string ExpandString(string input, char seperator, ExpandStringConvertDelegate converter)
         {
-            char sep = seperator;
             string sepStr = seperator.ToString();
 
             if (input.Contains(sepStr))
@@ -410,9 +409,9 @@ namespace Zalvazo
                 int count = 0;
                 while(input.Length >= count && input.Substring(count).Contains(sepStr))
                 {
-                    start = input.IndexOf(sep, count);
+                    start = input.IndexOf(seperator, count);
                     count = start += 1;
-                    end = input.IndexOf(sep, count);
+                    end = input.IndexOf(seperator, count);
                     count = end + 1;
 
                     if (start == -1 || end == -1)
@@ -423,7 +422,7 @@ namespace Zalvazo
                     if (start < end)
                     {
                         string toConvert = input.Substring(start, end - start);
-                        string converted = converter(toConvert.Trim(sep));
+                        string converted = converter(toConvert.Trim(seperator));
                         if (string.Compare(toConvert, converted) != 0)
                         {
                             input = input.Replace(sepStr + toConvert + sepStr, converted);

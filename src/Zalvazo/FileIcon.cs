@@ -28,7 +28,7 @@ namespace Zalvazo
 
             SHFILEINFO shfileInfo = new SHFILEINFO();
 
-            uint FlagsBasic = (uint)(Win32.SHGFI_ICON);
+            uint FlagsBasic = Win32.SHGFI_ICON;
 
             switch (size)
             {

@@ -120,10 +120,8 @@ namespace Zalvazo
         {
             string path = string.Empty;
             StringBuilder stringBuilder = new StringBuilder(512);
-            int ret = -1;
 
-            
-            ret = SafeNativeMethods.SHGetFolderPathW(IntPtr.Zero, (int)folder, (IntPtr)0, (uint)0, stringBuilder);
+            int ret = SafeNativeMethods.SHGetFolderPathW(IntPtr.Zero, (int)folder, IntPtr.Zero, 0, stringBuilder);
             if (ret == 0)
                 path = stringBuilder.ToString();
             return path;

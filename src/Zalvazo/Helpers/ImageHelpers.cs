@@ -68,8 +68,8 @@ namespace Zalvazo.Helpers {
             if ((flags & ResizeFlags.KeepAspectRatio)>0) {
                 try {
                     // get a ratio
-                    float ratio1 = (float)bitmap.Height / (float)bitmap.Width;
-                    float ratio2 = (float)height / (float)width;
+                    float ratio1 = (float)bitmap.Height / bitmap.Width;
+                    float ratio2 = (float)height / width;
 
                     // resize width or height to maintain aspect ratio
                     if (ratio1 > ratio2) {
